@@ -257,7 +257,7 @@ namespace Launcher
                 }
                 else if (mAsyncManager.hasMessage(AsyncOperations.AO_FETCH_LICENSES_LIST))
                 {
-                    ListReplyReader<License> lReply = mAsyncManager.popMessage<ListReplyReader<License>>(AsyncOperations.AO_FETCH_LICENSES_LIST);
+                    ListReplyReader<Vulcan.License> lReply = mAsyncManager.popMessage<ListReplyReader<Vulcan.License>>(AsyncOperations.AO_FETCH_LICENSES_LIST);
                     if (lReply.Code == Constants.C_LICENSES_LIST_OK)
                     {
                         LicWnd?.SetLicenses( lReply.List );

@@ -263,7 +263,7 @@ namespace Launcher.Network
             Utils.LogInfo("Fetch available licenses list for current organization [" + pServerAddress + "]: " + mCurrentOrganization.OrganizationId);
             ThreadPool.QueueUserWorkItem((a) =>
             {
-                ListReplyReader<License> lRequestReply = null;
+                ListReplyReader<Vulcan.License> lRequestReply = null;
                 try
                 {
                     MbWebClient lWebClient = new MbWebClient();
@@ -273,14 +273,14 @@ namespace Launcher.Network
                     lWebClient.Headers.Add("Authorization", "Bearer " + mLoginManager.getAccessToken());
                     lWebClient.Headers.Add("Vulcan-Session", getVulcanSession());
                     string lResponseString = lWebClient.DownloadString(pServerAddress + Constants.C_LICENSES_LIST_ENDPOINT.Replace(Constants.C_SIMU_NAME, pProductName));
-                    lRequestReply = ListReplyReader<License>.FromStringPaginatedObject(lResponseString,"licenses");
+                    lRequestReply = ListReplyReader<Vulcan.License>.FromStringPaginatedObject(lResponseString,"licenses");
                     lRequestReply.Code = Constants.C_LICENSES_LIST_OK;
                     Utils.LogInfo(string.Format("Response: {0} ({1})", lRequestReply.Code, lRequestReply.List.Count));
                 }
                 catch (Exception e)
                 {
                     Utils.LogError("An error occured during licenses fetch (" + e.Message + ")");
-                    lRequestReply = ListReplyReader<License>.FromErrorCode(Constants.C_LICENSES_LIST_ERROR);
+                    lRequestReply = ListReplyReader<Vulcan.License>.FromErrorCode(Constants.C_LICENSES_LIST_ERROR);
                 }
                 mMessages.Add(AsyncOperations.AO_FETCH_LICENSES_LIST, lRequestReply);
             });
