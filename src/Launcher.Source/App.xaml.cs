@@ -96,6 +96,10 @@ namespace Launcher
                     this.Shutdown();
                 }
             }
+            else if (this.Windows.Count == 0)
+            {
+                this.Shutdown();
+            }
 
             // End launcher
             Utils.LogInfo("=========================================================");
