@@ -227,6 +227,7 @@ namespace Launcher
                         System.Windows.MessageBox.Show(mLocale.getValue(Constants.C_ERROR_SYSTEM), mLocale.getValue(Constants.C_ERROR_SYS_TITLE), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
                         QuitApp();
                     }
+                    mLoginManager.RefreshTokenInProgress = false;
                 }
                 else if (mAsyncManager.hasMessage(AsyncOperations.AO_FETCH_ORGA_LIST))
                 {
@@ -576,7 +577,7 @@ namespace Launcher
             if(mLoginManager.LoggedIn && ! mLoginManager.RefreshTokenInProgress)
             {
                 int aExpirationDate = mLoginManager.getAccessTokenExpirationDate();
-                if(aExpirationDate <= ( Utils.GetCurrentTimeStamp() - Constants.C_REFRESH_TOKEN_SECONDS_THRESH ))
+                if(aExpirationDate <= ( Utils.GetCurrentTimeStamp() + Constants.C_REFRESH_TOKEN_SECONDS_THRESH ))
                 {
                     mAsyncManager.beginRefreshToken(mConfiguration.getServerAddress(), mProduct.getWebProxy().Object);
                     mLoginManager.RefreshTokenInProgress = true;

@@ -61,11 +61,13 @@ namespace Launcher.Configuration {
             mVersion = mConfig.getKeyValue(C_PRODUCT_CONFIG_SECTION, "versionNumber");
 
             mActivationKeyRegEntry = new ProductRegEntry(mProductName, "License", "ActivationKey");
+            mVersionRegEntry = new ProductRegEntry(mProductName, "Version");
             mProxyUrlRegEntry = new ProductRegEntry(mProductName, "Proxy", "Url");
             mProxyLoginRegEntry = new ProductRegEntry(mProductName, "Proxy", "Login");
             mProxyPasswordRegEntry = new ProductRegEntry(mProductName, "Proxy", "Password");
 
             initializeActivationKey(pUpdateConfigFile);
+            InitializeVersion(pUpdateConfigFile);
             initializeProxy(pUpdateConfigFile);
 
             mAppDataPath = System.IO.Path.Combine(
