@@ -9,23 +9,15 @@ namespace ControlzEx.Theming
     public class Theme
     {
         public string Name { get; private set; }
-        public string DisplayName { get; private set; }
-        public string BaseColorScheme { get; private set; }
-        public string ColorScheme { get; private set; }
         public Color PrimaryAccentColor { get; private set; }
         public Brush ShowcaseBrush { get; private set; }
-        public bool IsRuntimeGenerated { get; private set; }
         public bool IsHighContrast { get; private set; }
 
         public Theme(string pName, string pDisplayName, string pBaseColorScheme, string pColorScheme, Color pPrimaryAccentColor, Brush pShowcaseBrush, bool pIsRuntimeGenerated, bool pIsHighContrast)
         {
             Name = pName;
-            DisplayName = pDisplayName;
-            BaseColorScheme = pBaseColorScheme;
-            ColorScheme = pColorScheme;
             PrimaryAccentColor = pPrimaryAccentColor;
             ShowcaseBrush = pShowcaseBrush;
-            IsRuntimeGenerated = pIsRuntimeGenerated;
             IsHighContrast = pIsHighContrast;
         }
     }
