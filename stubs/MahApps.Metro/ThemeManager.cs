@@ -27,13 +27,13 @@ namespace ControlzEx.Theming
         public static readonly string C_ACCENT_COLOR_KEY = "MahApps.Colors.Accent";
         public static readonly string C_ACCENT_BRUSH_KEY = "MahApps.Brushes.Accent";
 
-        private static readonly ThemeManager sCurrent = new ThemeManager();
+        private static readonly ThemeManager _current = new ThemeManager();
 
         private readonly Dictionary<string, Theme> mThemes = new Dictionary<string, Theme>();
 
         public static ThemeManager Current
         {
-            get { return sCurrent; }
+            get { return _current; }
         }
 
         public Theme AddTheme(Theme pTheme)

@@ -77,7 +77,7 @@ namespace Launcher.Tests
  'images': [ { 'id': 'logo-1', 'name': 'North logo', 'url': 'data:image/png;base64,iVBORw0KGgo=' } ]
 }";
 
-        static readonly Lazy<string> sAddress = new Lazy<string>(() =>
+        static readonly Lazy<string> _address = new Lazy<string>(() =>
         {
             TcpListener lProbe = new TcpListener(IPAddress.Loopback, 0);
             lProbe.Start();
@@ -93,7 +93,7 @@ namespace Launcher.Tests
 
         public static string Address
         {
-            get { return sAddress.Value; }
+            get { return _address.Value; }
         }
     }
 }

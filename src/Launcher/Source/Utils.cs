@@ -14,8 +14,8 @@ namespace Launcher
 {
     public static class Utils
     {
-        private static readonly object sLogLock = new object();
-        private static string sLogFileName;
+        private static readonly object _logLock = new object();
+        private static string _logFileName;
 
         //
         // Logger
@@ -23,9 +23,9 @@ namespace Launcher
 
         public static void InitializeLogger(string pLogFileName)
         {
-            lock (sLogLock)
+            lock (_logLock)
             {
-                sLogFileName = pLogFileName;
+                _logFileName = pLogFileName;
             }
         }
 
@@ -47,18 +47,18 @@ namespace Launcher
 
         private static void Log(string pLevel, string pMessage, bool pConsole)
         {
-            lock (sLogLock)
+            lock (_logLock)
             {
                 if (pConsole)
                 {
                     Console.WriteLine(pMessage);
                 }
 
-                if (sLogFileName != null)
+                if (_logFileName != null)
                 {
                     try
                     {
-                        File.AppendAllText(sLogFileName, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " [" + pLevel + "] " + pMessage + Environment.NewLine);
+                        File.AppendAllText(_logFileName, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " [" + pLevel + "] " + pMessage + Environment.NewLine);
                     }
                     catch (Exception)
                     {
