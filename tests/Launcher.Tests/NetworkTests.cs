@@ -33,6 +33,22 @@ namespace Launcher.Tests
         }
 
         [Fact]
+        public void MessagesOfOperationsEndingTogetherAreAllKept()
+        {
+            // The main window polls while the start wait, a token refresh and a fetch end on pool threads
+            for (int lRun = 0; lRun < 3000; lRun++)
+            {
+                AsyncManager lManager = new AsyncManager();
+                lManager.setLoginManager(new LoginManager());
+                lManager.beginInit(0);
+                lManager.beginRefreshToken(string.Empty, null);
+                lManager.beginFetchOrganizationsList(string.Empty, null);
+                SpinWait(() => lManager.hasMessage(AsyncOperations.AO_WAIT_FOR_INIT) && lManager.hasMessage(AsyncOperations.AO_REFRESH_TOKEN)
+                    && lManager.hasMessage(AsyncOperations.AO_FETCH_ORGA_LIST));
+            }
+        }
+
+        [Fact]
         public void SignInRefusalsAndEmailConfirmation()
         {
             AsyncManager lManager = new AsyncManager();

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.ComponentModel;
@@ -20,7 +21,7 @@ namespace Launcher.Network
 
         public delegate void OnProductsFetchSuccess(List<Product> products);
 
-        protected Dictionary<AsyncOperations, object> mMessages;
+        protected IDictionary<AsyncOperations, object> mMessages;
         protected LoginManager mLoginManager;
         protected Organization mCurrentOrganization;
 
@@ -29,7 +30,7 @@ namespace Launcher.Network
         /// </summary>
         public AsyncManager()
         {
-            mMessages = new Dictionary<AsyncOperations, object>();
+            mMessages = new ConcurrentDictionary<AsyncOperations, object>();
         }
 
         /// <summary>
