@@ -236,9 +236,9 @@ namespace Launcher.Configuration {
 
                 // Prepare the regular expressions.
 
-                Regex vLineExpression = new Regex("^([\\s]*#.*)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-                Regex vSettingExpression = new Regex("^[\\s]*\\[[\\s]*([^\\[\\s].*[^\\s\\]])[\\s]*\\][\\s]*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-                Regex vSectionExpression = new Regex("^\\s*([^=\\s]*)[^=]*=(.*)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                Regex vCommentExpression = new Regex("^([\\s]*#.*)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                Regex vSectionExpression = new Regex("^[\\s]*\\[[\\s]*([^\\[\\s].*[^\\s\\]])[\\s]*\\][\\s]*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                Regex vKeyValueExpression = new Regex("^\\s*([^=\\s]*)[^=]*=(.*)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
                 // While we have data to read...
 
@@ -260,18 +260,18 @@ namespace Launcher.Configuration {
                         // Skip commented lines.
                         // 
 
-                        if (vLineExpression.Match(vLine).Success == true) {
+                        if (vCommentExpression.Match(vLine).Success == true) {
 
-                            vCurrentMatch = vLineExpression.Match(vLine);
+                            vCurrentMatch = vCommentExpression.Match(vLine);
                         }
 
                         //
                         // Catch a new section.
                         //
 
-                        else if (vSettingExpression.Match(vLine).Success == true) {
+                        else if (vSectionExpression.Match(vLine).Success == true) {
 
-                            vCurrentMatch = vSettingExpression.Match(vLine);
+                            vCurrentMatch = vSectionExpression.Match(vLine);
 
                             vSection = addSection(vCurrentMatch.Groups[1].Value);
                         }
@@ -280,9 +280,9 @@ namespace Launcher.Configuration {
                         // If pair (key+value)...
                         //
 
-                        else if (vSectionExpression.Match(vLine).Success == true && vSection != null) {
+                        else if (vKeyValueExpression.Match(vLine).Success == true && vSection != null) {
 
-                            vCurrentMatch = vSectionExpression.Match(vLine);
+                            vCurrentMatch = vKeyValueExpression.Match(vLine);
 
                             vSection.addKey(vCurrentMatch.Groups[1].Value).setValue(vCurrentMatch.Groups[2].Value);
                         }
