@@ -74,7 +74,7 @@ namespace Launcher
         public static readonly string C_NEW_ACCOUNT_URL = "/account/register";
 
         public static readonly string C_GRANT_TYPE_LOGIN = "password";
-        public static readonly string C_GRAND_TYPE_REFRESH_TOKEN = "refresh_token";
+        public static readonly string C_GRANT_TYPE_REFRESH_TOKEN = "refresh_token";
         public static readonly string C_SCOPE_LOGIN = "openid";
         public static readonly string C_CLIENT_ID_LOGIN = "vulcan-launcher";
         public static readonly string C_CLIENT_SECRET = "vulcan-launcher";

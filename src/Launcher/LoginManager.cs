@@ -22,7 +22,7 @@ namespace Launcher
         private string mRefreshToken;
         private string mRefreshExpiresIn;
 
-        private int mAcessTokenExpirationDate;
+        private int mAccessTokenExpirationDate;
 
         public LoginManager()
         {
@@ -44,7 +44,7 @@ namespace Launcher
             mRefreshToken       = pReply.RefreshToken;
             mRefreshExpiresIn   = pReply.RefreshExpiresIn;
 
-            mAcessTokenExpirationDate = Utils.GetCurrentTimeStamp() + int.Parse(mExpiresIn);
+            mAccessTokenExpirationDate = Utils.GetCurrentTimeStamp() + int.Parse(mExpiresIn);
 
             LoggedIn            = true;
         }
@@ -81,7 +81,7 @@ namespace Launcher
 
         public int getAccessTokenExpirationDate()
         {
-            return mAcessTokenExpirationDate;
+            return mAccessTokenExpirationDate;
         }
     }
 }

@@ -9,7 +9,7 @@ namespace Launcher.Configuration {
         //
 
         protected string mProductName;
-        protected string mSlashscreenFileName;
+        protected string mSplashscreenFileName;
         protected string mRootPath;
 
         protected List<string> mApplicationLicenseFiles;
@@ -50,7 +50,7 @@ namespace Launcher.Configuration {
             //
 
             mProductName = mConfig.getKeyValue(C_PRODUCT_CONFIG_SECTION, "productName");
-            mSlashscreenFileName = mConfig.getKeyValue(C_PRODUCT_CONFIG_SECTION, "splashscreen");
+            mSplashscreenFileName = mConfig.getKeyValue(C_PRODUCT_CONFIG_SECTION, "splashscreen");
             mRootPath = Utils.GetApplicationPath();
             mApplicationLicenseFiles = new List<string>(mConfig.getKeyValue(C_PRODUCT_CONFIG_SECTION, "applicationLicenseFiles").Split(','));
             mApplicationProxyConfFiles = new List<string>(mConfig.getKeyValue(C_PRODUCT_CONFIG_SECTION, "applicationProxyConfFiles").Split(','));
@@ -263,7 +263,7 @@ namespace Launcher.Configuration {
 
         public string BackgroundFileName {
             get {
-                return Utils.GetPathFromApplication(Constants.C_BACKGROUND_PATH) + mSlashscreenFileName;
+                return Utils.GetPathFromApplication(Constants.C_BACKGROUND_PATH) + mSplashscreenFileName;
             }
         }
 

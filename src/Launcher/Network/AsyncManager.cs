@@ -107,9 +107,9 @@ namespace Launcher.Network
         /// Refresh token
         /// </summary>
         /// <param name="pServerAddress"></param>
-        public void beginRefreshToken(string pServerAdress, WebProxy pProxy)
+        public void beginRefreshToken(string pServerAddress, WebProxy pProxy)
         {
-            Utils.LogInfo("Refresh token [" + pServerAdress + "]");
+            Utils.LogInfo("Refresh token [" + pServerAddress + "]");
             ThreadPool.QueueUserWorkItem((a) =>
             {
                 LoginReplyReader lLoginReply = null;
@@ -118,7 +118,7 @@ namespace Launcher.Network
                     MbWebClient lWebClient = new MbWebClient();
                     NameValueCollection lParameters = new NameValueCollection
                     {
-                        { "grant_type", Constants.C_GRAND_TYPE_REFRESH_TOKEN },
+                        { "grant_type", Constants.C_GRANT_TYPE_REFRESH_TOKEN },
                         { "refresh_token", mLoginManager.getRefreshToken() },
                         { "scope", Constants.C_SCOPE_LOGIN },
                         { "client_id", Constants.C_CLIENT_ID_LOGIN },
@@ -127,7 +127,7 @@ namespace Launcher.Network
                     lWebClient.Proxy = pProxy;
                     lWebClient.Timeout = Constants.C_USUAL_TIMEOUT_MS;
                     byte[] lResponseBytes = lWebClient.UploadValues(
-                        pServerAdress + Constants.C_LOGIN_ENDPOINT,
+                        pServerAddress + Constants.C_LOGIN_ENDPOINT,
                         lParameters);
                     string lResponseString = Encoding.Default.GetString(lResponseBytes);
                     lLoginReply = LoginReplyReader.FromString(lResponseString);
