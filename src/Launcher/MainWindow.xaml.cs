@@ -400,11 +400,11 @@ namespace Launcher
                 }
                 else if (mAsyncManager.hasMessage(AsyncOperations.AO_DOWNLOAD_UPDATE_FILE))
                 {
-                    string lMsi = mAsyncManager.popMessage<string>(AsyncOperations.AO_DOWNLOAD_UPDATE_FILE);
+                    string lDownloadFile = mAsyncManager.popMessage<string>(AsyncOperations.AO_DOWNLOAD_UPDATE_FILE);
 
-                    if (!string.IsNullOrEmpty(lMsi))
+                    if (!string.IsNullOrEmpty(lDownloadFile))
                     {
-                        mAsyncManager.beginUnzipUpdate(this, lMsi, mProduct.getUpdateExtractPath());
+                        mAsyncManager.beginUnzipUpdate(this, lDownloadFile, mProduct.getUpdateExtractPath());
                         SetProgressText( mLocale.getValue(Constants.C_UNZIP_UPDATE_STEP) );
                     }
                     else
@@ -500,13 +500,13 @@ namespace Launcher
                 }
                 else if (mAsyncManager.hasMessage(AsyncOperations.AO_DOWNLOAD_RES_FILE))
                 {
-                    string lMsi = mAsyncManager.popMessage<string>(AsyncOperations.AO_DOWNLOAD_RES_FILE);
+                    string lDownloadFile = mAsyncManager.popMessage<string>(AsyncOperations.AO_DOWNLOAD_RES_FILE);
 
-                    if (!string.IsNullOrEmpty(lMsi))
+                    if (!string.IsNullOrEmpty(lDownloadFile))
                     {
                         MbResFile currentResFile = mProduct.getCurrentResFile();
 
-                        currentResFile.deploy(lMsi, currentResFile.FileName, mProduct.RootPath);
+                        currentResFile.deploy(lDownloadFile, currentResFile.FileName, mProduct.RootPath);
                     }
                     else
                     {

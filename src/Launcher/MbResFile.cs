@@ -131,13 +131,13 @@ namespace Launcher
 
         protected static String GetFullPath(String pPath, String pRootPath)
         {
-            bool lForceRelative = false;
+            bool lIsAbsolute = false;
             if (pPath.Length > 1 && pPath[1] == ':')
             {
-                lForceRelative = true;
+                lIsAbsolute = true;
             }
 
-            if (lForceRelative)
+            if (lIsAbsolute)
             {
                 return pPath;
             }
