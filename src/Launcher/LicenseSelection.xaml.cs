@@ -256,7 +256,6 @@ namespace Launcher
                 else
                 {
                     org.Text = new TextBlock();
-                    org.Text = new TextBlock();
                     org.Text.Inlines.Add(new Run(mLocale.getValue(Constants.C_LICENSES_DIRECTIVE_TEXT1)) { FontFamily = LicenseSelection.C_ROBOTO_LIGHT });
                     org.Text.Inlines.Add(new Run(mLocale.getValue(Constants.C_LICENSES_DIRECTIVE_TEXT2)) { FontFamily = LicenseSelection.C_ROBOTO_MEDIUM, Foreground = new SolidColorBrush(Constants.C_VULCAN_PRIMARY_COLOR) });
                     org.Text.Inlines.Add(new Run(mLocale.getValue(Constants.C_LICENSES_DIRECTIVE_TEXT3)) { FontFamily = LicenseSelection.C_ROBOTO_LIGHT });

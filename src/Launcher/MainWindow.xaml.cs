@@ -69,8 +69,8 @@ namespace Launcher
         private void InitializeUI()
         {
             // Window size
-            Application.Current.MainWindow.Width = (double)mConfiguration.getWindowWidth();
-            Application.Current.MainWindow.Height = (double)mConfiguration.getWindowHeight();
+            Application.Current.MainWindow.Width = mConfiguration.getWindowWidth();
+            Application.Current.MainWindow.Height = mConfiguration.getWindowHeight();
 
             // Title
             TitleForeground     = new SolidColorBrush(mConfiguration.getProgressTextColor());
@@ -81,13 +81,13 @@ namespace Launcher
 
             // Progress text
             ProgressText.Foreground = new SolidColorBrush(mConfiguration.getProgressTextColor());
-            ProgressText.Width      = (double)mConfiguration.getWindowWidth();
+            ProgressText.Width      = mConfiguration.getWindowWidth();
             SetProgressText( mLocale.getValue(Constants.C_INIT_STEP) );
 
             // Progress bar
             mProgressBarManual      = false;
             ProgressBar.Width       = mConfiguration.getWindowWidth() - 20;
-            ProgressBar.Foreground  = new SolidColorBrush(mConfiguration.getProgressBarColor()); ;
+            ProgressBar.Foreground  = new SolidColorBrush(mConfiguration.getProgressBarColor());
             ProgressBar.Value       = 0;
         }
 
@@ -445,7 +445,7 @@ namespace Launcher
                 }
                 else if (mAsyncManager.hasMessage(AsyncOperations.AO_ARCHIVE))
                 {
-                    string lArchived = mAsyncManager.popMessage<string>(AsyncOperations.AO_ARCHIVE);
+                    mAsyncManager.popMessage<string>(AsyncOperations.AO_ARCHIVE);
                     
                     SetProgressText( mLocale.getValue(Constants.C_APPLY_UPDATE_STEP) );
                     mAsyncManager.beginApplyUpdate(mUnzipPath, mProduct.RootPath);

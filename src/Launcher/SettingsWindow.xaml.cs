@@ -150,7 +150,7 @@ namespace Launcher
             {
                 try
                 {
-                    var num = Convert.ToInt64(lPort);
+                    Convert.ToInt64(lPort);
                 }
                 catch (Exception)
                 {
