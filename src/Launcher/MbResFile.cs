@@ -113,7 +113,7 @@ namespace Launcher
                 // Compute destination path (use RootPath if local path is relative)
                 String lDstPath = GetFullPath(lPath, pRootPath);
 
-                // Clean resources firectory
+                // Clean resources directory
                 if (Utils.ExistsFolder(lDstPath))
                 {
                     try

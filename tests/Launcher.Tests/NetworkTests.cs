@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Launcher.Tests
 {
-    // The network jobs, driven the way the windows drive AsyncManager, against the stand-in server
+    // The network operations, driven the way the windows drive AsyncManager, against the stand-in server
     public class NetworkTests
     {
         [Fact]
