@@ -18,6 +18,8 @@ namespace Launcher.Tests
             Assert.Equal("q\"\n\u00e9", lNode["s"].Value);
             Assert.Equal("-3", lNode["n"].Value);
             Assert.Null(lNode["missing"]);
+            Assert.Null(JSON.Parse("{\"a\": {\"b\": 1}"));
+            Assert.Null(JSON.Parse("[[1]"));
         }
     }
 }

@@ -186,8 +186,8 @@ namespace Quarevo.Tools
                     lClass.Add(lKey, ParseValue(pText, ref pIndex));
                     SkipSpaces(pText, ref pIndex);
                 }
-                while (pIndex < pText.Length && pText[pIndex++] == ',');
-                if (pText[pIndex - 1] != '}')
+                while (pIndex++ < pText.Length && pText[pIndex - 1] == ',');
+                if (pIndex > pText.Length || pText[pIndex - 1] != '}')
                     throw new FormatException("'}' expected at " + pIndex);
                 return lClass;
             }
@@ -206,8 +206,8 @@ namespace Quarevo.Tools
                     lArray.Add(ParseValue(pText, ref pIndex));
                     SkipSpaces(pText, ref pIndex);
                 }
-                while (pIndex < pText.Length && pText[pIndex++] == ',');
-                if (pText[pIndex - 1] != ']')
+                while (pIndex++ < pText.Length && pText[pIndex - 1] == ',');
+                if (pIndex > pText.Length || pText[pIndex - 1] != ']')
                     throw new FormatException("']' expected at " + pIndex);
                 return lArray;
             }
