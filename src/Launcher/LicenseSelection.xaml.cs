@@ -176,6 +176,7 @@ namespace Launcher
                 }));
             } else
             {
+                org.Licenses = null;
                 DisplayNoLicenseText(org, true);
             }
 
@@ -219,6 +220,7 @@ namespace Launcher
                 DisplayNoLicenseText(((OrganizationItem)HamburgerMenuControl.SelectedItem), false);
 
                 SetLoading(true);
+                mLicensesList = null;
                 mAsyncManager.setCurrentOrganization(((OrganizationItem)HamburgerMenuControl.SelectedItem).Organization);
                 mAsyncManager.beginFetchActiveProducts(mConfiguration.getServerAddress(), mProduct.getWebProxy().Object, SetProducts);
 
@@ -235,7 +237,7 @@ namespace Launcher
             mAsyncManager.BeginGetBase64Image(mConfiguration.getServerAddress(), productLogoId, mProduct.getWebProxy().Object, (string base64image) => {
                 string lastLogo = mProductLogo;
                 mProductLogo = base64image;
-                if (lastLogo == string.Empty)
+                if (lastLogo == string.Empty && mLicensesList != null)
                     PopulateLicenses();
             }, null);
         }
@@ -374,6 +376,7 @@ namespace Launcher
     {
         private ObservableCollection<LicenseItem> licenses;
         private TextBlock text;
+        private Visibility defaultLogo;
         public Organization Organization;
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -385,7 +388,16 @@ namespace Launcher
 
         public string Id { get; set; }
         public Brush BackgroundColor { get; set; }
-        public Visibility DefaultLogo { get; set; }
+
+        public Visibility DefaultLogo
+        {
+            get { return defaultLogo; }
+            set
+            {
+                defaultLogo = value;
+                NotifyPropertyChanged("DefaultLogo");
+            }
+        }
 
         public TextBlock Text
         {

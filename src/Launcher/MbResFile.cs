@@ -56,7 +56,7 @@ namespace Launcher
         protected MbResFile(String pSection, ConfigurationLoader pConfig)
         {
             this.Key = pConfig.getKeyValue(pSection, "key");
-            this.Pathes = new List<string>(pConfig.getKeyValue(pSection, "pathes").Split(','));
+            this.Pathes = new List<string>(pConfig.getKeyValue(pSection, "pathes").Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
             this.Policy = MbEnumTools.FromString<WritePolicy>(pConfig.getKeyValue(pSection, "policy"), WritePolicy.OVERRIDE);
             this.FileName = String.Empty;
         }

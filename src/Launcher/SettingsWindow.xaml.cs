@@ -150,7 +150,7 @@ namespace Launcher
             {
                 try
                 {
-                    Convert.ToInt64(lPort);
+                    Convert.ToUInt16(lPort);
                 }
                 catch (Exception)
                 {

@@ -10,7 +10,7 @@ namespace Launcher.Tests
         public void IniLoadSetSaveAndReload()
         {
             string lFileName = Helpers.NewFolder() + "launcher.ini";
-            File.WriteAllText(lFileName, "# comment\n[General]\n  serverAddress = http://a?b=c\nflagOnly\n");
+            File.WriteAllText(lFileName, "# comment\n[General]\n  serverAddress = http://a?b=c\nflagOnly\n = orphan\n");
             ConfigurationLoader lConfig = new ConfigurationLoader(lFileName);
             Assert.Equal(" http://a?b=c", lConfig.getServerAddress());
 

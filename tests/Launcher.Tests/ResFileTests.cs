@@ -21,6 +21,7 @@ namespace Launcher.Tests
             Assert.Equal(new[] { "maps", "sounds" }, lFiles.ConvertAll((pFile) => pFile.Key));
             Assert.Equal(MbResFile.WritePolicy.CACHE, lFiles[0].Policy);
             Assert.Equal(MbResFile.WritePolicy.OVERRIDE, lFiles[1].Policy);
+            Assert.Empty(MbResFile.Parse(Helpers.Config("[ResourceFile_0]\nkey=maps\npathes=\n[ResourceFile_1]\nkey=sounds\npathes\n")));
         }
 
         [Fact]

@@ -161,7 +161,7 @@ namespace Launcher.Configuration {
                 // Element value.
                 //
 
-                private string mValue;
+                private string mValue = string.Empty;
 
                 public string getValue() {
 
@@ -284,7 +284,7 @@ namespace Launcher.Configuration {
 
                             vCurrentMatch = vKeyValueExpression.Match(vLine);
 
-                            vSection.addKey(vCurrentMatch.Groups[1].Value).setValue(vCurrentMatch.Groups[2].Value);
+                            vSection.addKey(vCurrentMatch.Groups[1].Value)?.setValue(vCurrentMatch.Groups[2].Value);
                         }
 
                         //
